@@ -121,6 +121,7 @@ public sealed class World
                 for (int slot = 0; slot < shown.Length; slot++)
                     if (Contract.Read(shown[slot]) is { } contract)
                         Engine.Print("Notice " + slot + ": " + contract + (paid.Contains(slot.ToString()) ? " (paid)" : ""));
+                if (view.GetZDO().GetString("Wanted.pouch", "") is { Length: > 0 } pouch) Engine.Print("Pouch: " + pouch);
                 break;
             case "hover": Engine.Print(face.GetHoverText()); break;
             case "reroll": face.Interact(player, false, true); break;
