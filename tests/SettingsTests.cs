@@ -32,7 +32,7 @@ public class SettingsTests
         Assert.Contains("Columns = 6\n", text);
         Assert.Contains("CostAmount = 50\n", text);
         Assert.Contains("(50 Coins)", Start.After(output, "hover"));
-        Assert.StartsWith("\nChest 6x8", Start.After(output, "chest"));
+        Assert.StartsWith("Chest 6x8", Start.After(output, "chest"));
     }
 
     [Fact]

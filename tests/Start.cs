@@ -58,7 +58,7 @@ sealed class Start
     public static string After(string output, string command, int occurrence = 0)
     {
         var parts = output.Split("\n> ");
-        return parts.Where(p => p == command || p.StartsWith(command + "\n")).Select(p => p.Substring(command.Length)).ElementAt(occurrence);
+        return parts.Where(p => p == command || p.StartsWith(command + "\n")).Select(p => p.Substring(command.Length).Trim()).ElementAt(occurrence);
     }
 
     public static int Count(string output, string text) => output.Split(text).Length - 1;
