@@ -145,9 +145,8 @@ public sealed class World
                 else view.Receive(RemotePeer, "Wanted_Take", Number(2));
                 break;
             case "from":
-                var text = line.Trim().Split(' ', 4, StringSplitOptions.RemoveEmptyEntries);
-                if (text.Length > 3) ZRoutedRpc.instance.Receive(long.Parse(text[1], CultureInfo.InvariantCulture), text[2], text[3]);
-                else ZRoutedRpc.instance.Receive(long.Parse(text[1], CultureInfo.InvariantCulture), text[2]);
+                if (words.Length > 3) ZRoutedRpc.instance.Receive(long.Parse(words[1], CultureInfo.InvariantCulture), words[2], words[3]);
+                else ZRoutedRpc.instance.Receive(long.Parse(words[1], CultureInfo.InvariantCulture), words[2]);
                 break;
             case "config": Configure(Word(1), line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries).ElementAtOrDefault(2) ?? ""); break;
             default: Engine.Print("Unknown command: " + words[0]); break;
