@@ -8,7 +8,7 @@ public class DailyLimitTests
     static string Folder(string limits)
     {
         var folder = Start.NewFolder();
-        File.WriteAllText(Path.Combine(Start.Config(folder), "friends.valheim.wantedextensions.cfg"), "[DailyLimits]\n" + limits);
+        File.WriteAllText(Start.Settings(folder), "[DailyLimits]\n" + limits);
         return folder;
     }
 

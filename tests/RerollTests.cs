@@ -93,7 +93,7 @@ public class RerollTests
     public void TheBoardFaceShowsThePriceTheLimitsOrWhyNot()
     {
         var folder = Start.NewFolder();
-        File.WriteAllText(Path.Combine(Start.Config(folder), "friends.valheim.wantedextensions.cfg"),
+        File.WriteAllText(Start.Settings(folder),
             "[Reroll]\nCostItem = Wood\nCostAmount = 7\n[DailyLimits]\nBoardEnabled = true\nPlayerEnabled = true\n");
         var output = Start.Run(folder, "hover", "take 0", "take 1", "take 2", "take 3", "wait 1", "hover");
         Assert.Equal("Wanted board\n[Use] Open the chest\n[Shift + Use] Reroll notices (7 Wood)\nBoard limit: 5 successful rerolls per day.\n" +

@@ -20,7 +20,7 @@ public class RewardTests
     public void ARewardTheChestCannotHoldIsRolledBack()
     {
         var folder = Start.NewFolder();
-        File.WriteAllText(Path.Combine(Start.Config(folder), "friends.valheim.wantedextensions.cfg"), "[Chest]\nColumns = 1\nRows = 2\n");
+        File.WriteAllText(Start.Settings(folder), "[Chest]\nColumns = 1\nRows = 2\n");
         var output = Start.Run(folder, "give Wood 25", "put Wood 25", "handin", "chest", "notices",
             "config Chest.Columns 5", "wait 3", "handin", "chest", "notices");
         Assert.Contains("[Screen] Wanted reward could not be fully added. Chest, notices and requirements restored", Start.After(output, "handin"));

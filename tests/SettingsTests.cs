@@ -7,14 +7,13 @@ using Xunit;
 public class SettingsTests
 {
     const string Settings = "{\"Columns\":5,\"Rows\":8,\"Enabled\":true,\"CostItem\":\"Coins\",\"CostAmount\":70,\"Same\":70,\"Minus\":15,\"Plus\":15,\"CooldownSeconds\":2.0,\"BoardDailyLimit\":5,\"PlayerDailyLimit\":3}";
-    static string File(string folder) => Path.Combine(Start.Config(folder), "friends.valheim.wantedextensions.cfg");
 
     [Fact]
     public void WithoutAFileTheFullSchemaIsWritten()
     {
         var folder = Start.NewFolder();
         var output = Start.Run(folder, "quit");
-        var text = System.IO.File.ReadAllText(File(folder));
+        var text = File.ReadAllText(Start.Settings(folder));
         Assert.Contains("Config ready.", output);
         Assert.Equal(13, Start.Count(text, " = "));
         Assert.Equal(13, Start.Count(text, "\n## "));
@@ -25,9 +24,9 @@ public class SettingsTests
     public void AFileMissingKeysIsRewrittenKeepingItsValues()
     {
         var folder = Start.NewFolder();
-        System.IO.File.WriteAllText(File(folder), "[Chest]\nColumns = 6\n[Reroll]\nCostAmount = 50\n");
+        File.WriteAllText(Start.Settings(folder), "[Chest]\nColumns = 6\n[Reroll]\nCostAmount = 50\n");
         var output = Start.Run(folder, "hover", "chest");
-        var text = System.IO.File.ReadAllText(File(folder));
+        var text = File.ReadAllText(Start.Settings(folder));
         Assert.Equal(13, Start.Count(text, " = "));
         Assert.Contains("Columns = 6\n", text);
         Assert.Contains("CostAmount = 50\n", text);
@@ -39,10 +38,10 @@ public class SettingsTests
     public void AnInvalidFileIsLeftAsItWasAndRerollsWait()
     {
         var folder = Start.NewFolder();
-        System.IO.File.WriteAllText(File(folder), "[Reroll]\r\nSameChance = 50\r\n");
-        var before = System.IO.File.ReadAllBytes(File(folder));
+        File.WriteAllText(Start.Settings(folder), "[Reroll]\r\nSameChance = 50\r\n");
+        var before = File.ReadAllBytes(Start.Settings(folder));
         var output = Start.Run(folder, "hover", "give Coins 100", "reroll");
-        Assert.Equal(before, System.IO.File.ReadAllBytes(File(folder)));
+        Assert.Equal(before, File.ReadAllBytes(Start.Settings(folder)));
         Assert.Contains("Config is invalid; new rerolls unavailable until corrected: Reroll chances must be non-negative and total 100.", output);
         Assert.Contains("waiting for server settings", Start.After(output, "hover"));
         Assert.Contains("Waiting for Wanted Extensions on the server.", Start.After(output, "reroll"));

@@ -14,6 +14,7 @@ sealed class Start
 
     public static string NewFolder() => Directory.CreateTempSubdirectory("wanted-").FullName;
     public static string Config(string folder) => Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config")).FullName;
+    public static string Settings(string folder) => Path.Combine(Config(folder), "friends.valheim.wantedextensions.cfg");
     public static string Run(string folder, params string[] commands) => new Start(folder).Send(commands).Finish();
 
     public Start(string folder, bool client = false)
