@@ -15,8 +15,8 @@ internal static class Patches
         ZDO? zdo = __instance.GetComponent<ZNetView>()?.GetZDO();
         // The larger of the configured size and the size stored on the ZDO is used. Lowering the
         // settings therefore never shrinks a board stored larger. Defaults are 5 x 2.
-        __instance.m_width = Math.Max(settings?.Columns ?? 5, zdo?.GetInt("WantedExtensions.width", 5) ?? 5);
-        __instance.m_height = Math.Max(settings?.Rows ?? 2, zdo?.GetInt("WantedExtensions.height", 2) ?? 2);
+        __instance.m_width = Math.Max(settings?.Columns ?? 5, zdo?.GetInt(BoardAgent.WidthKey, 5) ?? 5);
+        __instance.m_height = Math.Max(settings?.Rows ?? 2, zdo?.GetInt(BoardAgent.HeightKey, 2) ?? 2);
     }
 
     internal static void AfterContainer(Container __instance)

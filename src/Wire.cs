@@ -94,7 +94,7 @@ namespace WantedExtensions
             return raw.Length == 0 ? new BoardState() : Json.Read<BoardState>(raw) ?? throw new InvalidOperationException("Invalid board transaction state.");
         }
         void Save(BoardState state) => view.GetZDO().Set(StateKey, Json.Write(state, false));
-        string Notices => view.GetZDO().GetString("Wanted.notices", "");
+        string Notices => view.GetZDO().GetString(Compatibility.NoticeKey, "");
         internal void Resize()
         {
             if (box == null || view == null || !view.IsValid() || Plugin.Effective == null) return;
@@ -244,7 +244,7 @@ namespace WantedExtensions
             if (state.Active != null)
             {
                 if (state.Active.State == "prepared")
-                    state.Active.Decide(Plugin.Now, notices, false, box.IsInUse(), 10, Compatibility.Count);
+                    state.Active.Decide(Plugin.Now, notices, false, box.IsInUse(), Rules.NoticeSlots, Compatibility.Count);
                 state.Active.Before = ""; state.Active.After = "";
                 state.History.Add(state.Active);
                 if (state.History.Count > 64) state.History.RemoveAt(0);
@@ -296,7 +296,7 @@ namespace WantedExtensions
         {
             // Never overwrites notices that changed after the offer was prepared.
             if (Notices != tx.Before) return;
-            view.GetZDO().Set("Wanted.notices", tx.After);
+            view.GetZDO().Set(Compatibility.NoticeKey, tx.After);
             Compatibility.Redraw(gameObject);
         }
         internal void QuotaReply(QuotaWire wire)
@@ -385,7 +385,7 @@ namespace WantedExtensions
         {
             object value = Maximum.GetValue(null);
             // Reads the config entry's Value and clamps it to 1..10, so 0 gives 1 and 25 gives 10.
-            return Math.Max(1, Math.Min(10, (int)value.GetType().GetProperty("Value").GetValue(value, null)));
+            return Math.Max(1, Math.Min(Rules.NoticeSlots, (int)value.GetType().GetProperty("Value").GetValue(value, null)));
         }
         /// <summary>
         /// A notice counts only if Read parses it to a non-null contract.
@@ -393,13 +393,13 @@ namespace WantedExtensions
         internal static int Count(string notices) => Rules.CountNotices(notices, n => Read.Invoke(null, new object[] { n }) != null);
         internal static string Generate(int count, System.Random random)
         {
-            if (count < 1 || count > 10) throw new ArgumentOutOfRangeException(nameof(count));
+            if (count < 1 || count > Rules.NoticeSlots) throw new ArgumentOutOfRangeException(nameof(count));
             // There are always ten slots. `count` distinct slots get a contract and the rest stay
             // null, which Join writes as empty. For example, count 3 gives 3 filled entries among
             // 10, with 9 separators.
-            var notices = new string[10];
+            var notices = new string[Rules.NoticeSlots];
             // A random sort key shuffles 0..9.
-            var indexes = Enumerable.Range(0, 10).OrderBy(_ => random.Next()).Take(count).ToArray();
+            var indexes = Enumerable.Range(0, Rules.NoticeSlots).OrderBy(_ => random.Next()).Take(count).ToArray();
             foreach (var target in indexes)
             {
                 var contract = Make.Invoke(null, new object[] { random });
