@@ -14,8 +14,8 @@ namespace WantedExtensions;
 /// </summary>
 internal static class DailyLimits
 {
-    private const string Ask = "friends.valheim.wantedextensions.DailyQuota.v1";
-    private const string Answer = "friends.valheim.wantedextensions.DailyQuota.v1.Reply";
+    private const string Ask = Plugin.Guid + ".DailyQuota.v1";
+    private const string Answer = Ask + ".Reply";
     private static ZRoutedRpc? registered;
     private static DailyQuota? ledger;
     private static long? loadedWorld;
@@ -161,7 +161,7 @@ internal static class DailyLimits
     {
         // The ledger is cached per world. A different world id reloads from that world's own file.
         if (loadedWorld == world && ledger != null) return;
-        path = Path.Combine(Paths.ConfigPath, "friends.valheim.wantedextensions.limits." +
+        path = Path.Combine(Paths.ConfigPath, Plugin.Guid + ".limits." +
                             world.ToString(CultureInfo.InvariantCulture) + ".json");
         if (File.Exists(path))
         {

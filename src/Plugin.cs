@@ -15,13 +15,13 @@ namespace WantedExtensions
     /// server-synchronised configuration and payment receipts.
     /// </summary>
     [BepInPlugin(Guid, "Wanted Extensions", PluginVersion)]
-    [BepInDependency("nick.valheim.wanted", "1.0.2")]
-    [BepInDependency("seneaL.valheim.ui", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(Compatibility.WantedGuid, "1.0.2")]
+    [BepInDependency(PreviewCompatibility.SeneaLGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class Plugin : BaseUnityPlugin
     {
         /// <summary>
-        /// Also prefixes the Harmony id, the RPC names and the receipts file name, so changing it
-        /// splits these from existing data.
+        /// Also prefixes the Harmony id, the RPC names and the receipts, daily ledger and reward
+        /// recovery file names, so changing it splits these from existing data.
         /// </summary>
         public const string Guid = "friends.valheim.wantedextensions";
         public const string PluginVersion = "0.1.9";

@@ -193,7 +193,7 @@ namespace WantedExtensions
             {
                 Directory.CreateDirectory(Paths.ConfigPath);
                 // A new GUID per name gives every failure its own recovery file.
-                string path = Path.Combine(Paths.ConfigPath, "friends.valheim.wantedextensions.reward-recovery." + Guid.NewGuid().ToString("N") + ".json");
+                string path = Path.Combine(Paths.ConfigPath, Plugin.Guid + ".reward-recovery." + Guid.NewGuid().ToString("N") + ".json");
                 File.WriteAllText(path, Json.Write(new Recovery
                 {
                     World = ZNet.instance?.GetWorldUID() ?? 0,

@@ -25,7 +25,7 @@ namespace WantedExtensions
     public sealed class BoardAgent : MonoBehaviour
     {
         internal const string WidthKey = "WantedExtensions.width", HeightKey = "WantedExtensions.height";
-        const string StateKey = "WantedExtensions.transactions.v1", Rpc = "friends.valheim.wantedextensions.Board.v1";
+        const string StateKey = "WantedExtensions.transactions.v1", Rpc = Plugin.Guid + ".Board.v1";
         ZNetView view;
         Container box;
         readonly System.Random random = new System.Random();
