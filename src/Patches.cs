@@ -99,12 +99,12 @@ internal static class Patches
     {
         BoardAgent? board = __instance.GetComponent<BoardAgent>();
         ZNetView? view = __instance.GetComponent<ZNetView>();
-        // This runs only on the owner of a busy board. If TryOpenReply cannot produce an error,
+        // This runs only on the owner of a busy board. If TryOpenReply cannot name the open reply,
         // the original open handler runs.
         if (board is not { Busy: true } || view == null || !view.IsOwner()) return true;
-        if (!board.TryOpenReply(out string error)) return true;
-        // The requester gets the error as the open reply instead of the board contents.
-        view.InvokeRPC(__0, error, false);
+        if (!board.TryOpenReply(out string reply)) return true;
+        // The requester gets a refused open reply instead of the board contents.
+        view.InvokeRPC(__0, reply, false);
         board.WarnPeer(__0);
         return false;
     }

@@ -220,12 +220,12 @@ namespace WantedExtensions
             int remaining = receipt.CostAmount;
             // The removal plan and its refund record are built before anything is removed. For
             // example, a cost of 100 over stacks of 60 and 50 plans removals of 60 and 40.
-            var writes = new List<(ItemDrop.ItemData Item, int Amount)>();
+            var removals = new List<(ItemDrop.ItemData Item, int Amount)>();
             foreach (var item in stacks)
             {
                 int amount = Math.Min(remaining, item.m_stack);
                 if (amount == 0) break;
-                writes.Add((item, amount));
+                removals.Add((item, amount));
                 receipt.Items.Add(RefundItem.Capture(item, amount));
                 remaining -= amount;
             }
@@ -235,8 +235,8 @@ namespace WantedExtensions
             Save();
             try
             {
-                foreach (var write in writes)
-                    if (!InventoryApi.Remove(player.GetInventory(), write.Item, write.Amount))
+                foreach (var removal in removals)
+                    if (!InventoryApi.Remove(player.GetInventory(), removal.Item, removal.Amount))
                         throw new InvalidOperationException("Inventory changed during payment.");
                 // "charged" is saved only after every planned removal succeeded.
                 receipt.State = "charged"; Save();

@@ -69,8 +69,8 @@ namespace WantedExtensions
         internal bool CanPurchase(out string problem)
         {
             if (!IsAvailable) { problem = "Board is not ready."; return false; }
-            var notKnownMutable = Rules.RequestProblem(Compatibility.Count(Notices), Compatibility.MaxNotices());
-            if (notKnownMutable != null) { problem = notKnownMutable; return false; }
+            var requestProblem = Rules.RequestProblem(Compatibility.Count(Notices), Compatibility.MaxNotices());
+            if (requestProblem != null) { problem = requestProblem; return false; }
             problem = InventoryApi.Problem ?? "";
             if (problem.Length == 0 && !TryOpenReply(out _))
                 problem = "Unrecognised chest-open response; check the BepInEx log.";

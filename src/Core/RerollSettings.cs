@@ -53,8 +53,8 @@ namespace WantedExtensions.Core
         }
         public static string CountChangeProblem(int before, int after, int maximum)
         {
-            string current = RequestProblem(before, maximum);
-            if (current != null) return current;
+            string requestProblem = RequestProblem(before, maximum);
+            if (requestProblem != null) return requestProblem;
             // After the reroll, the count must stay within 1..maximum and move by at most one.
             if (after < 1 || after > maximum || Math.Abs(after - before) > 1) return "The reroll would exceed the allowed notice counts. Please try again.";
             return null;
