@@ -14,7 +14,7 @@ internal static class Json
     };
 
     internal static string Write(object value, bool pretty = false)
-        => JsonConvert.SerializeObject(value, pretty ? Newtonsoft.Json.Formatting.Indented : Newtonsoft.Json.Formatting.None, Settings);
+        => JsonConvert.SerializeObject(value, pretty ? Formatting.Indented : Formatting.None, Settings);
 
     internal static T? Read<T>(string text)
         => JsonConvert.DeserializeObject<T>(text, Settings);

@@ -111,8 +111,7 @@ namespace WantedExtensions
         /// </summary>
         internal static void Begin(BoardAgent board, RerollSettings settings)
         {
-            string reason;
-            if (!board.CanPurchase(out reason)) { Plugin.Tell(reason + " No payment taken."); return; }
+            if (!board.CanPurchase(out string reason)) { Plugin.Tell(reason + " No payment taken."); return; }
             var player = Player.m_localPlayer;
             if (player == null || player.IsDead()) return;
             // Equipped stacks are excluded. For example, unequipped stacks of 60 and 50 give 110,
@@ -211,8 +210,7 @@ namespace WantedExtensions
         /// </summary>
         private static void Charge(BoardAgent board, Receipt receipt)
         {
-            string reason;
-            if (!board.CanPurchase(out reason)) { board.SendToOwner(Message(receipt, "declined")); Plugin.Tell(reason + " No payment taken."); return; }
+            if (!board.CanPurchase(out string reason)) { board.SendToOwner(Message(receipt, "declined")); Plugin.Tell(reason + " No payment taken."); return; }
             var player = Player.m_localPlayer;
             if (player == null || player.IsDead()) { board.SendToOwner(Message(receipt, "declined")); return; }
             var stacks = player.GetInventory().GetAllItems().Where(i => Prefab(i) == receipt.CostItem && !i.m_equipped).ToList();

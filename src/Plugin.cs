@@ -251,8 +251,8 @@ namespace WantedExtensions
             if (registered != rpc)
             {
                 registered = rpc;
-                rpc.Register(Ask, new Action<long>(OnAskConfig));
-                rpc.Register<string>(Send, new Action<long, string>(OnConfig));
+                rpc.Register(Ask, OnAskConfig);
+                rpc.Register<string>(Send, OnConfig);
             }
             if (Time.unscaledTime < nextSync) return;
             nextSync = Time.unscaledTime + 5f;

@@ -17,9 +17,8 @@ namespace WantedExtensions
 
         internal static void Apply(Harmony harmony, System.Action<string> info)
         {
-            PluginInfo plugin;
             // Without SeneaL's plugin loaded, nothing is patched and nothing is logged.
-            if (!Chainloader.PluginInfos.TryGetValue(SeneaLGuid, out plugin)) return;
+            if (!Chainloader.PluginInfos.TryGetValue(SeneaLGuid, out PluginInfo plugin)) return;
 
             try
             {

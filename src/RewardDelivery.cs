@@ -32,7 +32,7 @@ namespace WantedExtensions
         /// </summary>
         [ThreadStatic] static HashSet<Inventory> active;
 
-        internal static void Apply(Harmony harmony, System.Action<string> info)
+        internal static void Apply(Harmony harmony, Action<string> info)
         {
             MethodInfo handIn = null;
             bool patched = false;

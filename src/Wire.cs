@@ -379,7 +379,7 @@ namespace WantedExtensions
         internal static string OpenReply(Container box, ZNetView view)
         {
             var functions = AccessTools.Field(typeof(ZNetView), "m_functions")?.GetValue(view) as System.Collections.IDictionary;
-            return WantedExtensions.Core.ChestReply.Resolve(box, functions, name => StringExtensionMethods.GetStableHashCode(name));
+            return ChestReply.Resolve(box, functions, name => StringExtensionMethods.GetStableHashCode(name));
         }
         internal static int MaxNotices()
         {
