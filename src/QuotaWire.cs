@@ -1,8 +1,3 @@
-using System;
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-using UnityEngine;
 using WantedExtensions.Core;
 namespace WantedExtensions
 {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using WantedExtensions.Core;
 using static ItemDrop;
 
 namespace WantedExtensions;
