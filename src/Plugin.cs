@@ -70,9 +70,8 @@ namespace WantedExtensions
                 rerollEnabled = Config.Bind("Reroll", "Enabled", true, "Allow paid rerolls using Shift+Use on the board's wood.");
                 costItem = Config.Bind("Reroll", "CostItem", "Coins", "Exact inventory-item prefab name, not a creature/building or translated label.");
                 ints.Add(Config.Bind("Reroll", "CostAmount", 100, "Items consumed for a successful reroll: 1–100000."));
-                // Two entries on one line still bind in order: SameChance at index 3, then
-                // MinusChance at index 4.
-                ints.Add(Config.Bind("Reroll", "SameChance", 70, "Percent; three chances must total 100."));                ints.Add(Config.Bind("Reroll", "MinusChance", 15, "Percent chance of one fewer notice, minimum one."));
+                ints.Add(Config.Bind("Reroll", "SameChance", 70, "Percent; three chances must total 100."));
+                ints.Add(Config.Bind("Reroll", "MinusChance", 15, "Percent chance of one fewer notice, minimum one."));
                 ints.Add(Config.Bind("Reroll", "PlusChance", 15, "Percent chance of one extra notice, capped at Wanted's maximum."));
                 cooldown = Config.Bind("Reroll", "CooldownSeconds", 2f, "Minimum per-board lock in seconds, range 2–60; pending transactions stay locked longer.");
                 boardLimitEnabled = Config.Bind("DailyLimits", "BoardEnabled", false, "Limit successful paid rerolls per board per in-game day. Resets at dawn; off by default.");
